@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace PwmTempMonitor_USB
 {
@@ -23,15 +22,7 @@ namespace PwmTempMonitor_USB
                     Margin = new Thickness(0, 0, 0, 6),
                 });
             }
-            ApplyUiScale();
-        }
-
-        private void ApplyUiScale()
-        {
-            double scale = AppConfig.UiScale;
-            var transform = new ScaleTransform(scale, scale);
-            transform.Freeze();
-            RootGrid.LayoutTransform = transform;
+            UiLayout.ApplyPanelScale(AppConfig.UiScale, RootGrid);
             UiLayout.ApplyWindowSize(this, 300d, 220d, 300d, 220d);
         }
 
