@@ -1,6 +1,7 @@
 namespace PwmTempMonitor_USB;
 
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Microsoft.Win32;
@@ -40,7 +41,12 @@ internal sealed class AutoStartManager
         {
             using var key = Registry.CurrentUser.CreateSubKey(RunKeyPath);
             if (enabled)
-                key.SetValue(AppPaths.FolderName, $"\"{Assembly.GetExecutingAssembly().Location}\" --minimized");
+            {
+                // 新版 .NET 发布时程序集是 .dll（同名 .exe 才是启动器），单文件发布时 Location 为空
+                string exe = Assembly.GetExecutingAssembly().Location;
+                if (exe.Length == 0) exe = Process.GetCurrentProcess().MainModule.FileName;
+                key.SetValue(AppPaths.FolderName, $"\"{Path.ChangeExtension(exe, ".exe")}\" --minimized");
+            }
             else
                 key.DeleteValue(AppPaths.FolderName, false);
         }
