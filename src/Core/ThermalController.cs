@@ -98,13 +98,13 @@ namespace PwmTempMonitor_USB
         /// 轮询一次传感器。返回同时保留 per-core 温度 / per-core 名称 / 聚合判温三种口径
         /// (供 ComputePwm 与 UI 曲线各取所需)。
         /// </summary>
-        public (float? cpuAvg, float? gpuUsage, float? finalMax, float? cpuPackage,
+        public (float? cpuAvg, float? gpuTemp, float? finalMax, float? cpuPackage,
                 IReadOnlyList<float?> cpuCoreTemps, IReadOnlyList<string> cpuCoreNames) ReadTemps()
         {
             _computer.Accept(_visitor);
 
-            var cpuCorePerSensor = FindCpuCoreTemps(out var cpuCoreNames);   // 每个核心一个温度（同核多个传感器取最高）
-            float? cpuAvgTemp = AverageTemp(cpuCorePerSensor);                // 各核心平均温（风扇判温/折线用）
+            var cpuCoreTemps = FindCpuCoreTemps(out var cpuCoreNames);   // 每个核心一个温度（同核多个传感器取最高）
+            float? cpuAvgTemp = AverageTemp(cpuCoreTemps);                // 各核心平均温（风扇判温/折线用）
             float? gpuTemp = FindGpuTemp();
             float? cpuPackage = FindCpuPackageTemp(out var pkgSensorName);   // Tctl/Tdie(Package) 主温度卡
 
@@ -120,7 +120,7 @@ namespace PwmTempMonitor_USB
             else if (cpuAvgTemp.HasValue) finalReadyTemp = cpuAvgTemp.Value;
             else if (gpuTemp.HasValue) finalReadyTemp = gpuTemp.Value;
 
-            return (cpuAvgTemp, gpuTemp, finalReadyTemp, cpuPackage, cpuCorePerSensor, cpuCoreNames);
+            return (cpuAvgTemp, gpuTemp, finalReadyTemp, cpuPackage, cpuCoreTemps, cpuCoreNames);
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace PwmTempMonitor_USB
                 LastCpuTemp = cpuTempF;
                 LastGpuTemp = gpuTempF;
 
-                bool maxSource = (int)_p.Strategy == (int)CoolingStrategy.MaxSourcePwm;
+                bool maxSource = _p.Strategy == CoolingStrategy.MaxSourcePwm;
                 return maxSource
                     ? ComputeByMaxSource(cpuTemp, gpuTemp)
                     : ComputeByDualZone();
@@ -229,7 +229,7 @@ namespace PwmTempMonitor_USB
             static double Normalize(float temp, float start, float full)
             {
                 if (full <= start) return temp >= full ? 1.0 : 0.0;
-                return ThermalController.Clamp01((temp - start) / (full - start));
+                return Clamp01((temp - start) / (full - start));
             }
 
             double? cpuNorm = cpuFinal.HasValue ? Normalize(cpuFinal.Value, _p.CpuStart, _p.CpuFull) : (double?)null;
@@ -239,11 +239,11 @@ namespace PwmTempMonitor_USB
 
             double gw = _p.GpuWeight;
             double cw = 1.0 - gw;
-            double accCw = (cpuNorm.HasValue ? cw : 0) + (gpuNorm.HasValue ? gw : 0);
-            if (accCw <= 1e-9) return null;
+            double weightSum = (cpuNorm.HasValue ? cw : 0) + (gpuNorm.HasValue ? gw : 0);
+            if (weightSum <= 1e-9) return null;
 
-            double weighted = ((cpuNorm ?? 0) * cw + (gpuNorm ?? 0) * gw) / accCw;
-            return ThermalController.Clamp01(Math.Max(cpuNorm ?? 0, gpuNorm ?? 0) * _p.MaxHold + weighted * (1.0 - _p.MaxHold));
+            double weighted = ((cpuNorm ?? 0) * cw + (gpuNorm ?? 0) * gw) / weightSum;
+            return Clamp01(Math.Max(cpuNorm ?? 0, gpuNorm ?? 0) * _p.MaxHold + weighted * (1.0 - _p.MaxHold));
         }
 
         private static double Clamp01(double v) => v < 0 ? 0 : (v > 1 ? 1 : v);
@@ -262,8 +262,7 @@ namespace PwmTempMonitor_USB
             double span = _p.TempMax - _p.TempMin;
             if (span <= 0) return _p.PwmMax;
 
-            int pwm = (int)Math.Round(_p.PwmMin + (double)(temp - _p.TempMin) * (_p.PwmMax - _p.PwmMin) / span);
-            return pwm;
+            return (int)Math.Round(_p.PwmMin + (double)(temp - _p.TempMin) * (_p.PwmMax - _p.PwmMin) / span);
         }
 
         /// <summary>不对称调速：根据升/降方向限制单次最大转速步长。</summary>
