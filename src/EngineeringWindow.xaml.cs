@@ -64,13 +64,13 @@ namespace PwmTempMonitor_USB
         private DateTime _lastInteraction = DateTime.MinValue;
 
         // Per-core CPU temperature history (one LineSeries per core)
-        private readonly List<float?[]> _coreSnapshots = new List<float?[]>(120);
+        private readonly List<float?[]> _coreSnapshots = new List<float?[]>(MaxDataPoints);
         private readonly List<string> _coreNames = new List<string>();
         private readonly List<LineSeries> _cpuCoreSeries = new List<LineSeries>();
-        private readonly List<float?> _gpuTemps = new List<float?>(120);
-        private readonly List<float?> _rawTemps = new List<float?>(120);
-        private readonly List<float?> _finalTemps = new List<float?>(120);
-        private readonly List<float?> _pwmValues = new List<float?>(120);
+        private readonly List<float?> _gpuTemps = new List<float?>(MaxDataPoints);
+        private readonly List<float?> _rawTemps = new List<float?>(MaxDataPoints);
+        private readonly List<float?> _finalTemps = new List<float?>(MaxDataPoints);
+        private readonly List<float?> _pwmValues = new List<float?>(MaxDataPoints);
 
         // Base window size (96 DPI)
         private const double BaseWindowWidth  = 828;
@@ -395,8 +395,7 @@ namespace PwmTempMonitor_USB
         private void PwmValue_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
             // Allow only digits
-            string text = e.Text;
-            foreach (char c in text)
+            foreach (char c in e.Text)
             {
                 if (!char.IsDigit(c))
                 {
@@ -559,7 +558,7 @@ namespace PwmTempMonitor_USB
                 {
                     try
                     {
-                        var (cpuTemp, gpuTemp, rawTemp, finalTemp, cpuCoreTemps, cpuCoreNames) = _ctrl.ReadTemps();
+                        var (cpuTemp, gpuTemp, rawTemp, _, cpuCoreTemps, cpuCoreNames) = _ctrl.ReadTemps();
 
                         // Read manual mode state on UI thread
                         bool manual = UiRead(() => chkManual.IsChecked == true);
@@ -594,9 +593,7 @@ namespace PwmTempMonitor_USB
                                     _coreNames.Clear();
                                     _coreNames.AddRange(cpuCoreNames);
                                 }
-                                float? gpu = gpuTemp;
-                                float? raw = rawTemp;
-                                float? final = manual ? raw : _ctrl.LastFinalTemp;
+                                float? final = manual ? rawTemp : _ctrl.LastFinalTemp;
                                 // Snapshot per-core values
                                 var snapshot = new float?[cpuCoreTemps.Count];
                                 for (int i = 0; i < cpuCoreTemps.Count; i++)
@@ -604,10 +601,10 @@ namespace PwmTempMonitor_USB
                                 lock (_coreSnapshots)
                                 {
                                     _coreSnapshots.Add(snapshot);
-                                    _gpuTemps.Add(gpu);
-                                    _rawTemps.Add(raw);
+                                    _gpuTemps.Add(gpuTemp);
+                                    _rawTemps.Add(rawTemp);
                                     _finalTemps.Add(final);
-                                    _pwmValues.Add((float)pwm);
+                                    _pwmValues.Add(pwm);
                                     while (_coreSnapshots.Count > MaxDataPoints)
                                     {
                                         _coreSnapshots.RemoveAt(0);
@@ -618,7 +615,7 @@ namespace PwmTempMonitor_USB
                                     }
                                 }
 
-                                UpdateUi(cpuTemp, gpu, final, pwm);
+                                UpdateUi(cpuTemp, gpuTemp, final, pwm);
                             }
                             catch (Exception uiEx)
                             {
