@@ -88,16 +88,16 @@ namespace PwmTempMonitor_USB
 
                     if (h != null)
                         return h.UpgradeFirmware(dlg.FileName,
-                            (Action<string>)(msg => { HidComm.UpgradeFileLog(msg); Dispatcher.BeginInvoke(new Action(() => { if (!_closed) txtUpgradeLog.Text = msg; })); }),
+                            msg => { HidComm.UpgradeFileLog(msg); Dispatcher.BeginInvoke(new Action(() => { if (!_closed) txtUpgradeLog.Text = msg; })); },
                             new Progress<int>(p => Dispatcher.BeginInvoke(new Action(() => { if (!_closed) pbUpgrade.Value = p; }))),
                             default);
                     return HidComm.UpgradeFromBootloader(dlg.FileName,
-                            (Action<string>)(msg => { HidComm.UpgradeFileLog(msg); Dispatcher.BeginInvoke(new Action(() => { if (!_closed) txtUpgradeLog.Text = msg; })); }),
+                            msg => { HidComm.UpgradeFileLog(msg); Dispatcher.BeginInvoke(new Action(() => { if (!_closed) txtUpgradeLog.Text = msg; })); },
                             new Progress<int>(p => Dispatcher.BeginInvoke(new Action(() => { if (!_closed) pbUpgrade.Value = p; }))),
                             default);
                 });
                 Dispatcher.BeginInvoke(new Action(() =>
-                    this.txtUpgradeLog.Text += ok ? "\n升级流程完成，请按上方提示操作。" : "\n升级失败，请重试。"));
+                    txtUpgradeLog.Text += ok ? "\n升级流程完成，请按上方提示操作。" : "\n升级失败，请重试。"));
             }
             catch (Exception ex)
             {

@@ -52,11 +52,11 @@ namespace PwmTempMonitor_USB
         public App()
         {
             // 先完成旧配置目录的迁移
-            string? migratedFile = AppPaths.MigrateLegacy();
+            string? migrationSummary = AppPaths.MigrateLegacy();
 
             WriteDiagnostic("进程启动 (App 构造)");
-            if (migratedFile != null)
-                WriteDiagnostic($"[配置] 已从旧目录迁移到 {AppPaths.DataDir}: {migratedFile}");
+            if (migrationSummary != null)
+                WriteDiagnostic($"[配置] 已从旧目录迁移到 {AppPaths.DataDir}: {migrationSummary}");
 
             // 未处理异常：记入诊断日志并提示
             AppDomain.CurrentDomain.UnhandledException += (_, e) =>

@@ -256,7 +256,7 @@ namespace PwmTempMonitor_USB
             Application.Current.SessionEnding += (_, _) =>
             {
                 _sessionEnding = true;
-                NotifyDevicePowerEvent((byte)1);
+                NotifyDevicePowerEvent(1);
             };
             SystemEvents.PowerModeChanged += OnPowerModeChanged;
 
