@@ -663,9 +663,9 @@ namespace PwmTempMonitor_USB
                             // 写曲线缓冲（折线图数据）
                             if (_showCurve)
                             {
-                                double? seriesCpu = cpu.HasValue ? ApplyEma(ref _emaCpu, cpu.Value) : (_emaCpu = null, (double?)null).Item2;
-                                double? seriesPkg = cpuPkg.HasValue ? ApplyEma(ref _emaCpuPkg, cpuPkg.Value) : (_emaCpuPkg = null, (double?)null).Item2;
-                                double? seriesGpu = gpu.HasValue ? ApplyEma(ref _emaGpu, gpu.Value) : (_emaGpu = null, (double?)null).Item2;
+                                double? seriesCpu = cpu.HasValue ? ApplyEma(ref _emaCpu, cpu.Value) : (_emaCpu = null);
+                                double? seriesPkg = cpuPkg.HasValue ? ApplyEma(ref _emaCpuPkg, cpuPkg.Value) : (_emaCpuPkg = null);
+                                double? seriesGpu = gpu.HasValue ? ApplyEma(ref _emaGpu, gpu.Value) : (_emaGpu = null);
                                 double seriesRpm = ApplyEma(ref _emaRpm, _lastRpm);
 
                                 // 窗口可见则刷入缓冲样本并写入曲线；否则缓冲样本，恢复可见时一次性刷入
