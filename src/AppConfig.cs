@@ -188,8 +188,7 @@ namespace PwmTempMonitor_USB
                 bool replaced = false;
                 for (int i = 0; i < lines.Count; i++)
                 {
-                    var raw = lines[i];
-                    var trimmed = raw.Trim();
+                    var trimmed = lines[i].Trim();
                     if (trimmed.Length == 0 || trimmed.StartsWith(";") || trimmed.StartsWith("#"))
                         continue;
                     int eq = trimmed.IndexOf('=');
