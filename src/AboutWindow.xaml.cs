@@ -11,7 +11,7 @@ namespace PwmTempMonitor_USB
     /// </summary>
     public partial class AboutWindow : Window
     {
-        /// <summary>按需获取 HID 通信实例（升级时现拿，MainWindow 需提供委托）</summary>
+        /// <summary>按需获取 HID 通信实例（升级时现拿，UserWindow 需提供委托）</summary>
         private Func<HidComm?>? _hidProvider;
 
         /// <summary>窗口已关闭标记，防止在途升级回调继续操作 UI</summary>
@@ -32,10 +32,10 @@ namespace PwmTempMonitor_USB
             UiLayout.ApplyWindowSize(this, 380d, 380d, 380d, 380d);
         }
 
-        /// <summary>供 MainWindow 注入 HidComm 访问</summary>
+        /// <summary>供 UserWindow 注入 HidComm 访问</summary>
         public void SetHidCommProvider(Func<HidComm?> provider) => _hidProvider = provider;
 
-        /// <summary>刷新显示的两套固件版本（MainWindow 在设备上报时调用）</summary>
+        /// <summary>刷新显示的两套固件版本（UserWindow 在设备上报时调用）</summary>
         public void UpdateVersions(byte bootMajor, byte bootMinor, byte appMajor, byte appMinor)
         {
             // 四个版本号全为 0 → 设备未上报
