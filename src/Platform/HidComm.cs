@@ -85,6 +85,7 @@ namespace PwmTempMonitor_USB
             stream.ReadTimeout = ReaderReadTimeoutMs;
             _stream = stream;
             _stopping = false;
+            Interlocked.CompareExchange(ref _stuckState, 0, 2);   // 上一个读线程已结束：新读线程从“运行中”计起
             _reader = new Thread(() => ReadLoop(stream)) { IsBackground = true, Name = "HidReader" };
             _reader.Start();
             Write(Frame(CmdGetVersion));

@@ -107,6 +107,17 @@ public sealed class HidCommTests : IDisposable
         Thread.Sleep(700);
         Assert.Equal(1, lost);
         Assert.Equal(0, HidComm.StuckReaderCount);
+
+        // on a later connection, a reader that does not exit after Disconnect is counted until it ends
+        var gate = new ManualResetEventSlim();
+        again.VersionReceived += (a, b, c, d) => gate.Wait();
+        reading.Reset();
+        Assert.True(again.Connect());
+        Assert.True(reading.Wait(3000));
+        again.Disconnect();
+        Assert.Equal(1, HidComm.StuckReaderCount);
+        gate.Set();
+        Assert.True(SpinWait.SpinUntil(() => HidComm.StuckReaderCount == 0, 3000));
     }
 
     [Fact]
