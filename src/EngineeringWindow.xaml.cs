@@ -303,12 +303,12 @@ namespace PwmTempMonitor_USB
 
         // ===== Send PWM over HID =====
 
-        private void SendPwm(int pwm)
+        private bool SendPwm(int pwm)
         {
             HidComm? hid;
             lock (_hidLock)
             {
-                if (!_hidConnected || _hid == null) return;
+                if (!_hidConnected || _hid == null) return false;
                 hid = _hid;
             }
             try
@@ -319,17 +319,20 @@ namespace PwmTempMonitor_USB
                     // 不要在这里断开或弹“失败”，否则会把升级中的传输误判为写入异常。
                     if (HidComm.UpgradePending)
                     {
-                        return;
+                        return false;
                     }
                     DisconnectHid();
                     AppendFooter("HID 写入失败，已断开（可点击“连接设备”重连）");
+                    return false;
                 }
+                return true;
             }
             catch
             {
                 // Send failed - connection lost
                 DisconnectHid();
                 AppendFooter("HID 写入失败，已断开");
+                return false;
             }
         }
 
@@ -377,8 +380,8 @@ namespace PwmTempMonitor_USB
             // Send in background to avoid blocking the UI thread.
             _ = Task.Run(() =>
             {
-                SendPwm(pwm);
-                AppendFooter($"已手动发送 PWM={pwm} ({pwm / 10.0:F1}%)");
+                if (SendPwm(pwm))
+                    AppendFooter($"已手动发送 PWM={pwm} ({pwm / 10.0:F1}%)");
             });
         }
 
